@@ -1,6 +1,3 @@
-using Common;
-using DebugLogSettings;
-
 // Name of Module this debug file supports
 namespace Proxy
 {

@@ -2,8 +2,6 @@ using System;
 using AppKit;
 using Foundation;
 
-using Proxy.Common;
-using Proxy.Mono.CommonClipboard.PrxClipboard;
 using Proxy.Mono.Utility.PrxCom;
 
 namespace Proxy.Mono.Common.PrxClipboard

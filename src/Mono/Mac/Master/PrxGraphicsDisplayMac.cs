@@ -1,5 +1,4 @@
 using CoreGraphics;
-using DebugLogSettings;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
 using System;

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using CoreGraphics;
 using CoreAnimation;
-using Debug;
-using Proxy.Communications.Transport.Windows.Interfaces;
+using static Proxy.Debug;
 using AppKit;
 
 namespace Proxy.Mono.Mac.Master
