@@ -50,6 +50,8 @@ namespace Proxy.Mono.Common.PrxClipboard
                 {
                     this.InformativeText += msg;
                 }
+
+                nAlerts_++;
             }
         }
     }

@@ -685,8 +685,9 @@ namespace Proxy.Mono.Mac.Master
             context.ClearRect (rc);
 
             rc.Offset (-rcSurface.ViewOrigin.X, -rcSurface.ViewOrigin.Y);
-            // This adds to the list without taking the lock used everywhere else.
-            changedScreenRegions.Add(rc);
+            lock (changedScreenRegions) {
+                changedScreenRegions.Add(rc);
+            }
 
             // CoreGraphics has its origin at the bottom left, so rows are drawn downward starting
             // from the top edge.

@@ -238,8 +238,8 @@ namespace Proxy.Mono.Mac.Master
 				// hotspot moving from 4 to 10 in X shifts the frame 6 to the left.
 				if ((pointerFrame.X != float.MaxValue) && (cursorImageNoMask != null))
 					this.pointerFrame = new CGRect(new CGPoint(
-						pointerFrame.X - (deltaHotPoint.X - pointerHotPoint.X),
-						pointerFrame.Y + (deltaHotPoint.Y - pointerHotPoint.Y)),
+						pointerFrame.X + (deltaHotPoint.X - pointerHotPoint.X),
+						pointerFrame.Y - (deltaHotPoint.Y - pointerHotPoint.Y)),
 						new CGSize(cursorImageNoMask.Width, cursorImageNoMask.Height));
 
 				Log.WriteDebug(2097152ul, "UpdatePosition: Image update only [ NewPointerPosition: {0},{1} (view frame: {2},{3})",

@@ -524,9 +524,9 @@ namespace Proxy.Mono.Mac.Master
         // For use with two-button mice only - not used for simulating third mouse button on Mac touchpads
         public override void OtherMouseDragged(NSEvent theEvent)
         {
-            // Button number 1 here is the right button in AppKit numbering, yet it is forwarded as
-            // the middle button; all other buttons are ignored.
-            if (theEvent.ButtonNumber == 1)
+            // AppKit numbers the middle button 2 (1 is the right button, sent as RightMouse*); it
+            // is forwarded as the middle button and all other buttons are ignored.
+            if (theEvent.ButtonNumber == 2)
             {
                 bool InMonitor;
                 Point rcPoint = CalculateRCPoint(theEvent.LocationInWindow, out InMonitor);
@@ -547,7 +547,7 @@ namespace Proxy.Mono.Mac.Master
         // For use with two-button mice only - not used for simulating third mouse button on Mac touchpads
         public override void OtherMouseDown(NSEvent theEvent)
         {
-            if (theEvent.ButtonNumber == 1)
+            if (theEvent.ButtonNumber == 2)
             {
                 bool InMonitor;
                 Point rcPoint = CalculateRCPoint(theEvent.LocationInWindow, out InMonitor);
@@ -575,14 +575,14 @@ namespace Proxy.Mono.Mac.Master
                 {
                     if (OutboundManager != null)
                     {
-                        if (theEvent.ButtonNumber == 1)
+                        if (theEvent.ButtonNumber == 2)
                         {
                             Point rcScaledPoint = new Point(
                                 (int)Math.Round(rcPoint.X + viewOrigin.X),
                                 (int)Math.Round(rcPoint.Y + viewOrigin.Y) );
                             OutboundManager.OnMButtonUp(0, rcScaledPoint);
-                            // Only a button 1 release clears otherDragging, matching
-                            // OtherMouseDown which only sets it for button 1.
+                            // Only a button 2 release clears otherDragging, matching
+                            // OtherMouseDown which only sets it for button 2.
                             otherDragging = false;
                         }
                     }
