@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -121,6 +122,20 @@ namespace Master.Tests
 			Assert.Equal(new CGSize(576, 325), session.View.Frame.Size);
 			Assert.Equal(new CGRect(0, 0, 576, 325), Layer.NeedsDisplayRects.Last());
 			Assert.Contains("DrawText \"C:\\>dir", session.View.Display.OffscreenContext.Calls.Last(c => c.StartsWith("DrawText \"C:")));
+		}
+
+		[Fact]
+		public void DisplayRejectsBitmapsAndCursorsThatDoNotFitTheirData()
+		{
+			PrxGraphicsDisplayMac display = session.View.Display;
+			SSP2007Protocol.RECT rect = new SSP2007Protocol.RECT(0, 0, 10, 10);
+			Assert.ThrowsAny<Exception>(() => display.SetDisplayBitmap(new byte[400], rect, display.GetBitmapFormat(2)));
+			Assert.ThrowsAny<Exception>(() => display.SetDisplayBitmap(new byte[399], rect, display.GetBitmapFormat(4)));
+
+			// A 16-pixel row needs 2 mask bytes: the shape is dropped and the arrow stays in use.
+			display.DefineCursor(1, new SSP2007Protocol.CURSORSHAPE16 { csWidth = 16, csHeight = 16, csHotX = 8, csMaskWidthBytes = 1, csBitsPixel = 32, csBits = new byte[2048] }, false, 2);
+			display.SetCurrentCursor(1);
+			Assert.Equal(new CGRect(640, 480, 32, 32), Layer.NeedsDisplayRects.Last());
 		}
 
 		[Fact]

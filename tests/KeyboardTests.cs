@@ -24,10 +24,16 @@ namespace Master.Tests
 			Send(NSEventType.KeyDown, 0x00);
 			Send(NSEventType.KeyUp, 0x00);
 			Send(NSEventType.KeyDown, (ushort)KeyMapper.AppleVirtualKey.kVK_ForwardDelete);
+			// An untrusted process gets Help (Insert) only as a release, so the press is sent with it.
+			ApplicationServices.ProcessTrusted = false;
+			Send(NSEventType.KeyUp, (ushort)KeyMapper.AppleVirtualKey.kVK_Help);
+			ApplicationServices.ProcessTrusted = true;
 			Assert.Equal(new[] {
 				"WM_KEYDOWN vk=0x41 repeat=1 scan=0x001E",
 				"WM_KEYUP vk=0x41 repeat=1 scan=0x001E",
-				"WM_KEYDOWN vk=0x2E repeat=1 scan=0xE053" }, Received);
+				"WM_KEYDOWN vk=0x2E repeat=1 scan=0xE053",
+				"WM_KEYDOWN vk=0x2D repeat=1 scan=0xE052",
+				"WM_KEYUP vk=0x2D repeat=1 scan=0xE052" }, Received);
 		}
 
 		[Fact]

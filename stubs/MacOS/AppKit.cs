@@ -86,7 +86,6 @@ namespace AppKit
 
 	public enum NSWindowStyle : ulong
 	{
-		Borderless = 0,
 		Titled = 1,
 		Closable = 2,
 		Miniaturizable = 4,
@@ -95,9 +94,7 @@ namespace AppKit
 
 	public enum NSBackingStore : ulong
 	{
-		Retained,
-		Nonretained,
-		Buffered
+		Buffered = 2
 	}
 
 	public class NSWindow : NSResponder
@@ -119,7 +116,6 @@ namespace AppKit
 		public nint WindowNumber { get; }
 		public bool AcceptsMouseMovedEvents { get; set; }
 		public NSResponder FirstResponder { get; private set; }
-		public bool IsVisible { get; private set; }
 		public NSWindowController WindowController { get; internal set; }
 		public event EventHandler WillClose;
 
@@ -150,7 +146,6 @@ namespace AppKit
 			app.windows.Remove(this);
 			app.windows.Insert(0, this);
 			app.KeyWindow = this;
-			IsVisible = true;
 			Console.WriteLine("[window {0}] {1}", WindowNumber, Title);
 			foreach (NSTableView table in Descendants(contentView).OfType<NSTableView>())
 				for (int row = 0; row < table.RowCount; row++)
@@ -164,7 +159,6 @@ namespace AppKit
 			app.windows.Remove(this);
 			if (app.KeyWindow == this)
 				app.KeyWindow = app.windows.FirstOrDefault();
-			IsVisible = false;
 		}
 
 		// The view's cursor rects are rebuilt before the next event, as AppKit does.
@@ -186,7 +180,7 @@ namespace AppKit
 
 		/// <summary>
 		/// Mouse events go to the deepest view under the point (drags and releases to the view that
-		/// got the press), moves to the first responder, key events to the first responder.
+		/// got the press; moves only while the window accepts them), key events to the first responder.
 		/// </summary>
 		public void SendEvent(NSEvent theEvent)
 		{
@@ -216,7 +210,7 @@ namespace AppKit
 				case NSEventType.MouseMoved:
 					UpdateTrackingAreas(theEvent);
 					if (AcceptsMouseMovedEvents)
-						FirstResponder?.MouseMoved(theEvent);
+						contentView?.HitTest(pt)?.MouseMoved(theEvent);
 					break;
 				case NSEventType.LeftMouseDown:
 				case NSEventType.RightMouseDown:
@@ -504,6 +498,5 @@ namespace AppKit
 		}
 
 		public CGSize ContentSize => Frame.Size;
-		public CGRect DocumentVisibleRect => ContentView.Bounds;
 	}
 }

@@ -122,8 +122,6 @@ namespace AppKit
 		MouseMoved = 5,
 		LeftMouseDragged = 6,
 		RightMouseDragged = 7,
-		MouseEntered = 8,
-		MouseExited = 9,
 		KeyDown = 10,
 		KeyUp = 11,
 		FlagsChanged = 12,
@@ -140,11 +138,7 @@ namespace AppKit
 		ShiftKeyMask = 1 << 17,
 		ControlKeyMask = 1 << 18,
 		AlternateKeyMask = 1 << 19,
-		CommandKeyMask = 1 << 20,
-		NumericPadKeyMask = 1 << 21,
-		HelpKeyMask = 1 << 22,
-		FunctionKeyMask = 1 << 23,
-		DeviceIndependentModifierFlagsMask = 0xffff0000
+		CommandKeyMask = 1 << 20
 	}
 
 	public class NSGraphicsContext : NSObject
@@ -159,13 +153,9 @@ namespace AppKit
 		public NSEventType Type { get; private set; }
 		public CGPoint LocationInWindow { get; private set; }
 		public NSEventModifierMask ModifierFlags { get; private set; }
-		public double Timestamp { get; private set; }
-		public nint WindowNumber { get; private set; }
 		public nint ClickCount { get; private set; }
 		public nint ButtonNumber { get; private set; }
 		public string Characters { get; private set; }
-		public string CharactersIgnoringModifiers { get; private set; }
-		public bool IsARepeat { get; private set; }
 		public ushort KeyCode { get; private set; }
 		public nfloat ScrollingDeltaY { get; private set; }
 		public bool HasPreciseScrollingDeltas { get; private set; }
@@ -180,19 +170,19 @@ namespace AppKit
 				NSEventType.OtherMouseDown or NSEventType.OtherMouseUp or NSEventType.OtherMouseDragged => 2,
 				_ => 0
 			};
-			return new NSEvent { Type = type, LocationInWindow = location, ModifierFlags = flags, Timestamp = time, WindowNumber = wNum, ClickCount = cNum, ButtonNumber = button };
+			return new NSEvent { Type = type, LocationInWindow = location, ModifierFlags = flags, ClickCount = cNum, ButtonNumber = button };
 		}
 
 		public static NSEvent KeyEvent(NSEventType type, CGPoint location, NSEventModifierMask flags, double time, nint wNum,
 			NSGraphicsContext context, string characters, string unmodCharacters, bool isARepeat, ushort code)
 		{
-			return new NSEvent { Type = type, LocationInWindow = location, ModifierFlags = flags, Timestamp = time, WindowNumber = wNum, Characters = characters, CharactersIgnoringModifiers = unmodCharacters, IsARepeat = isARepeat, KeyCode = code };
+			return new NSEvent { Type = type, LocationInWindow = location, ModifierFlags = flags, Characters = characters, KeyCode = code };
 		}
 
 		// The stand-in's way to make a wheel event; AppKit makes them from Quartz events.
 		public static NSEvent ScrollWheelEvent(CGPoint location, nint wNum, nfloat deltaY, bool precise)
 		{
-			return new NSEvent { Type = NSEventType.ScrollWheel, LocationInWindow = location, WindowNumber = wNum, ScrollingDeltaY = deltaY, HasPreciseScrollingDeltas = precise };
+			return new NSEvent { Type = NSEventType.ScrollWheel, LocationInWindow = location, ScrollingDeltaY = deltaY, HasPreciseScrollingDeltas = precise };
 		}
 	}
 
@@ -232,11 +222,7 @@ namespace AppKit
 	{
 		MouseEnteredAndExited = 0x01,
 		MouseMoved = 0x02,
-		CursorUpdate = 0x04,
-		ActiveWhenFirstResponder = 0x10,
-		ActiveInKeyWindow = 0x20,
 		ActiveInActiveApp = 0x40,
-		ActiveAlways = 0x80,
 		InVisibleRect = 0x200
 	}
 

@@ -144,14 +144,9 @@ namespace CoreGraphics
 
 	public enum CGImageAlphaInfo : uint
 	{
-		None,
-		PremultipliedLast,
-		PremultipliedFirst,
-		Last,
-		First,
-		NoneSkipLast,
-		NoneSkipFirst,
-		Only
+		None = 0,
+		PremultipliedLast = 1,
+		NoneSkipFirst = 6
 	}
 
 	[Flags]
@@ -182,7 +177,7 @@ namespace CoreGraphics
 		public override string ToString() => string.Join(",", Components);
 	}
 
-	public class CGColorSpace : IDisposable
+	public class CGColorSpace
 	{
 		CGColorSpace(int components)
 		{
@@ -193,10 +188,6 @@ namespace CoreGraphics
 
 		public static CGColorSpace CreateDeviceRGB() => new CGColorSpace(3);
 		public static CGColorSpace CreateDeviceGray() => new CGColorSpace(1);
-
-		public void Dispose()
-		{
-		}
 	}
 
 	/// <summary>

@@ -9,11 +9,9 @@ namespace CoreText
 	{
 		public CTFont(string name, nfloat size)
 		{
-			FamilyName = name;
 			Size = size;
 		}
 
-		public string FamilyName { get; }
 		public nfloat Size { get; }
 		public nfloat AscentMetric => Size * 0.75f;
 		public nfloat DescentMetric => Size * 0.25f;

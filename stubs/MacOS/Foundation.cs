@@ -49,10 +49,7 @@ namespace Foundation
 	{
 		public RegisterAttribute(string name)
 		{
-			Name = name;
 		}
-
-		public string Name { get; }
 	}
 
 	public struct NSRange
@@ -147,10 +144,7 @@ namespace Foundation
 	public enum NSDateFormatterStyle : ulong
 	{
 		None,
-		Short,
-		Medium,
-		Long,
-		Full
+		Short
 	}
 
 	/// <summary>Formats in the local time zone with the current culture's short patterns.</summary>

@@ -11,7 +11,5 @@ namespace ObjCRuntime
 		}
 
 		public IntPtr Handle { get; }
-
-		public static readonly NativeHandle Zero;
 	}
 }
