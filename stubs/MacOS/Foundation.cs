@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using CoreText;
 using ObjCRuntime;
@@ -222,15 +223,12 @@ namespace Foundation
 			while (true)
 			{
 				timers.RemoveAll(t => !t.IsValid);
-				NSTimer next = null;
-				foreach (NSTimer t in timers)
-					if (next == null || t.FireDate < next.FireDate)
-						next = t;
-				DateTime wake = (next == null || next.FireDate > limit) ? limit : next.FireDate;
-				TimeSpan wait = wake - DateTime.UtcNow;
+				NSTimer next = timers.MinBy(t => t.FireDate);
+				bool due = next != null && next.FireDate <= limit;
+				TimeSpan wait = (due ? next.FireDate : limit) - DateTime.UtcNow;
 				if (wait > TimeSpan.Zero)
 					Thread.Sleep(wait);
-				if (wake == limit && (next == null || next.FireDate > limit))
+				if (!due)
 					return;
 				next.Fire();
 			}

@@ -16,7 +16,6 @@ namespace Proxy.Mono.Mac.Master
 	public class RemoteControlConnectionWindowController : NSWindowController, IProxyGraphicsContainer
 	{
 		PrxGraphicsDisplayMac display;
-		RemoteHostConnection connection;
 		bool fitToWindow;
 
 		public RemoteControlConnectionWindowController(RemoteControlSessionInfo Session)
@@ -33,13 +32,13 @@ namespace Proxy.Mono.Mac.Master
 			// The view hands its layer to the display before the connection starts drawing.
 			display = new PrxGraphicsDisplayMac(this);
 			View.Display = display;
-			connection = RemoteHostConnection.Open(Session.GatewayAddress, Session.GatewayPort, Session.Hostname, Session.Username, display);
-			View.OutboundManager = new OutboundManager(connection);
+			Connection = RemoteHostConnection.Open(Session.GatewayAddress, Session.GatewayPort, Session.Hostname, Session.Username, display);
+			View.OutboundManager = new OutboundManager(Connection);
 		}
 
 		public RemoteControlConnectionView View { get; }
 
-		public RemoteHostConnection Connection => connection;
+		public RemoteHostConnection Connection { get; }
 
 		/// <summary>
 		/// The remote monitors, in desktop coordinates.
@@ -69,7 +68,7 @@ namespace Proxy.Mono.Mac.Master
 			View.Cleanup();
 			View.Display = null;
 			display.Dispose();
-			connection.Close();
+			Connection.Close();
 		}
 	}
 }

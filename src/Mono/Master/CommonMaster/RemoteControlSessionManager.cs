@@ -41,15 +41,20 @@ namespace Proxy.Mono.Master.CommonMaster
 			get { return sessions.Find(s => s.SessionKey == SessionKey); }
 		}
 
-		// Keys of the sessions, most recent first.
 		public IEnumerable<string> GetRecentRemoteControlSessions()
 		{
-			return sessions.Where(s => !s.IsRecording).OrderByDescending(s => s.LastConnectTime).Select(s => s.SessionKey);
+			return SessionKeys(false);
 		}
 
 		public IEnumerable<string> GetRecordingSessions()
 		{
-			return sessions.Where(s => s.IsRecording).OrderByDescending(s => s.LastConnectTime).Select(s => s.SessionKey);
+			return SessionKeys(true);
+		}
+
+		// Keys of the sessions or of the recordings, most recent first.
+		IEnumerable<string> SessionKeys(bool Recordings)
+		{
+			return sessions.Where(s => s.IsRecording == Recordings).OrderByDescending(s => s.LastConnectTime).Select(s => s.SessionKey);
 		}
 
 		public void StartSession(RemoteControlSessionInfo Session)
