@@ -32,6 +32,8 @@ namespace Master.Tests
 			Assert.Equal(new[] { new CGRect(0, 0, 1280, 1024), new CGRect(1280, 0, 1024, 768) }, session.Desktop);
 			// The second monitor's bitmap, flipped to the layer's bottom-up space.
 			Assert.Contains(new CGRect(1280, 256, 1024, 768), Layer.NeedsDisplayRects);
+			// The 320x240 JPEG tile at (80,80), sized from the JPEG itself.
+			Assert.Contains(new CGRect(80, 704, 320, 240), Layer.NeedsDisplayRects);
 			// The 32x32 arrow's tip at the pointer (640,512): the frame's Y counts up from the bottom.
 			Assert.Contains(new CGRect(640, 480, 32, 32), Layer.NeedsDisplayRects);
 			Assert.Contains(Layer.LastDisplayCalls, c => c.StartsWith("DrawImage {X=640,Y=480,Width=32,Height=32}"));
@@ -66,6 +68,8 @@ namespace Master.Tests
 			Send(NSEventType.OtherMouseUp, new CGPoint(10, 10));
 			session.Window.SendEvent(NSEvent.ScrollWheelEvent(new CGPoint(10, 10), session.Window.WindowNumber, 0.1f, false));
 			Assert.Equal(new[] { "WM_MBUTTONDOWN flags=0 at 10,1014", "WM_MBUTTONUP flags=0 at 10,1014", "WM_MOUSEWHEEL flags=0 at 10,1014 delta=120" }, Received);
+			// The first monitor scrolls 40 rows: its top 984 rows move down and the top strip is sent anew.
+			Assert.Equal(new[] { new CGRect(0, 0, 1280, 984), new CGRect(0, 984, 1280, 40) }, Layer.NeedsDisplayRects.TakeLast(2));
 		}
 
 		[Fact]

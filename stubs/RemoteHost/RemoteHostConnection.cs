@@ -1,11 +1,13 @@
 // Stand-in for the gateway and the remote Windows computer behind it, in process, with no network.
 // Opening it plays a remote desktop through the display; the input it receives changes its state
-// and is kept, one line per event, for runs and tests to read.
+// and is kept, one line per event, for runs and tests to read. A wheel over the first monitor
+// scrolls that monitor's content, as a remote window would.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.ClientSDK.PrxRC.DOSProtocol;
+using SkiaSharp;
 using static Proxy.Mono.ClientSDK.PrxRC.SSP2007Protocol;
 
 namespace RemoteHost
@@ -18,8 +20,12 @@ namespace RemoteHost
 		// Two monitors of different heights side by side: the desktop's lower right lies on neither.
 		public static readonly RECT DesktopBounds = new RECT(0, 0, 2304, 1024);
 		public static readonly RECT[] Monitors = { new RECT(0, 0, 1280, 1024), new RECT(1280, 0, 2304, 768) };
+		// A picture on the first monitor, sent as a JPEG tile.
+		public static readonly RECT PictureArea = new RECT(80, 80, 400, 320);
 
 		PrxGraphicsDisplay display;
+		// The content row shown at the first monitor's top; the wheel scrolls it.
+		int firstMonitorContentTop;
 
 		RemoteHostConnection(string GatewayAddress, int GatewayPort, string Hostname, string Username, PrxGraphicsDisplay Display)
 		{
@@ -51,31 +57,57 @@ namespace RemoteHost
 
 		void PlayDesktop()
 		{
+			// The first full screen is drawn in one pass: rendering resumes before the Render that
+			// ends it, and resuming puts the pointer back.
+			display.DisableRender();
 			display.SetGraphicsMode(DesktopBounds.Width, DesktopBounds.Height, 4);
 			display.SetDesktopClipRegion(DesktopBounds, new List<RECT>(Monitors));
 			BitmapFormatEnum format = display.GetBitmapFormat(4);
 			foreach (RECT monitor in Monitors)
-				display.SetDisplayBitmap(MonitorPixels(monitor), monitor, format);
+				display.SetDisplayBitmap(MonitorPixels(monitor, monitor, 0), monitor, format);
+			display.SetDisplayJPEG(PictureJPEG(), PictureArea);
 			display.DefineCursor(ArrowCursorId, ArrowCursor(), false, 1);
 			display.SetCurrentCursor(ArrowCursorId);
 			display.MoveCursor(PointerPosition.X, PointerPosition.Y, false);
+			display.EnableRender();
 			display.Render();
 			display.ScreenComplete();
 		}
 
-		// A blue gradient, 4 bytes a pixel with the first unused.
-		static byte[] MonitorPixels(RECT Monitor)
+		// A blue gradient over a monitor's content, whose row ContentTop is at the monitor's top;
+		// the pixels of Area, 4 bytes a pixel with the first unused.
+		static byte[] MonitorPixels(RECT Monitor, RECT Area, int ContentTop)
 		{
-			byte[] pixels = new byte[Monitor.Width * Monitor.Height * 4];
-			for (int y = 0; y < Monitor.Height; y++)
-				for (int x = 0; x < Monitor.Width; x++)
+			byte[] pixels = new byte[Area.Width * Area.Height * 4];
+			for (int y = 0; y < Area.Height; y++)
+				for (int x = 0; x < Area.Width; x++)
 				{
-					int i = (y * Monitor.Width + x) * 4;
-					pixels[i + 1] = (byte)(x * 255 / Monitor.Width);
-					pixels[i + 2] = (byte)(y * 255 / Monitor.Height);
+					int i = (y * Area.Width + x) * 4;
+					pixels[i + 1] = (byte)((Area.Left - Monitor.Left + x) * 255 / Monitor.Width);
+					pixels[i + 2] = (byte)((Area.Top - Monitor.Top + ContentTop + y) * 255 / Monitor.Height);
 					pixels[i + 3] = 0xC0;
 				}
 			return pixels;
+		}
+
+		// Rings around the picture's centre, encoded as a JPEG.
+		static byte[] PictureJPEG()
+		{
+			int width = PictureArea.Width, height = PictureArea.Height;
+			SKColor[] pixels = new SKColor[width * height];
+			for (int y = 0; y < height; y++)
+				for (int x = 0; x < width; x++)
+				{
+					double distance = Math.Sqrt((x - width / 2) * (x - width / 2) + (y - height / 2) * (y - height / 2));
+					byte shade = (byte)(distance * 6);
+					pixels[y * width + x] = new SKColor(shade, 0x60, (byte)(255 - shade));
+				}
+			using (SKBitmap picture = new SKBitmap(width, height))
+			{
+				picture.Pixels = pixels;
+				using (SKData jpeg = picture.Encode(SKEncodedImageFormat.Jpeg, 90))
+					return jpeg.ToArray();
+			}
 		}
 
 		// An arrow with its hotspot at the tip: AND mask (0 where the arrow is) then 32-bit colour,
@@ -147,6 +179,29 @@ namespace RemoteHost
 			ReceivedInput.Add(Message == OutboundManager.WM_MOUSEWHEEL
 				? string.Format("{0} flags={1} at {2},{3} delta={4}", name, Flags, X, Y, WheelDelta)
 				: string.Format("{0} flags={1} at {2},{3}", name, Flags, X, Y));
+			RECT first = Monitors[0];
+			if (Message == OutboundManager.WM_MOUSEWHEEL && display != null && X >= first.Left && X < first.Right && Y >= first.Top && Y < first.Bottom)
+				ScrollFirstMonitor(WheelDelta);
+		}
+
+		// 40 rows for each 120 of delta, at most the monitor's height; a positive delta (the wheel
+		// turned away from the user) moves the content down and uncovers a strip at the top.
+		void ScrollFirstMonitor(int WheelDelta)
+		{
+			RECT monitor = Monitors[0];
+			int distance = Math.Clamp(WheelDelta * 40 / 120, -monitor.Height, monitor.Height);
+			if (distance == 0)
+				return;
+			firstMonitorContentTop -= distance;
+			int kept = monitor.Height - Math.Abs(distance);
+			if (kept > 0)
+			{
+				int toTop = monitor.Top + Math.Max(distance, 0);
+				display.MoveRect(new POINT { X = monitor.Left, Y = monitor.Top + Math.Max(-distance, 0) }, new RECT(monitor.Left, toTop, monitor.Right, toTop + kept));
+			}
+			RECT strip = distance > 0 ? new RECT(monitor.Left, monitor.Top, monitor.Right, monitor.Top + distance) : new RECT(monitor.Left, monitor.Top + kept, monitor.Right, monitor.Bottom);
+			display.SetDisplayBitmap(MonitorPixels(monitor, strip, firstMonitorContentTop), strip, display.GetBitmapFormat(4));
+			display.Render();
 		}
 
 		public void SendKeyInput(uint Message, byte VirtualKey, int RepeatCount, ushort ScanCode)
