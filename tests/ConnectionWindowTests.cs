@@ -7,6 +7,7 @@ using CoreGraphics;
 using Foundation;
 using Proxy.Mono.ClientSDK.PrxRC;
 using Proxy.Mono.Mac.Master;
+using RemoteHost;
 using Xunit;
 
 namespace Master.Tests
@@ -37,6 +38,12 @@ namespace Master.Tests
 			// The 32x32 arrow's tip at the pointer (640,512): the frame's Y counts up from the bottom.
 			Assert.Contains(new CGRect(640, 480, 32, 32), Layer.NeedsDisplayRects);
 			Assert.Contains(Layer.LastDisplayCalls, c => c.StartsWith("DrawImage {X=640,Y=480,Width=32,Height=32}"));
+
+			// A new monitor layout replaces the clip rather than narrowing the last one.
+			PrxGraphicsDisplayMac display = session.View.Display;
+			display.SetDesktopClipRegion(RemoteHostConnection.DesktopBounds, new List<SSP2007Protocol.RECT> { RemoteHostConnection.Monitors[0] });
+			display.SetDesktopClipRegion(RemoteHostConnection.DesktopBounds, RemoteHostConnection.Monitors.ToList());
+			Assert.Equal(new CGRect(0, 0, 2304, 1024), display.OffscreenContext.GetClipBoundingBox());
 		}
 
 		[Fact]
@@ -70,6 +77,11 @@ namespace Master.Tests
 			Assert.Equal(new[] { "WM_MBUTTONDOWN flags=0 at 10,1014", "WM_MBUTTONUP flags=0 at 10,1014", "WM_MOUSEWHEEL flags=0 at 10,1014 delta=120" }, Received);
 			// The first monitor scrolls 40 rows: its top 984 rows move down and the top strip is sent anew.
 			Assert.Equal(new[] { new CGRect(0, 0, 1280, 984), new CGRect(0, 984, 1280, 40) }, Layer.NeedsDisplayRects.TakeLast(2));
+
+			// With no outbound manager the wheel has nowhere to go.
+			session.View.OutboundManager = null;
+			session.Window.SendEvent(NSEvent.ScrollWheelEvent(new CGPoint(10, 10), session.Window.WindowNumber, 0.1f, false));
+			Assert.Equal(3, Received.Count);
 		}
 
 		[Fact]
@@ -133,7 +145,9 @@ namespace Master.Tests
 		{
 			PrxGraphicsDisplayMac display = session.View.Display;
 			SSP2007Protocol.RECT rect = new SSP2007Protocol.RECT(0, 0, 10, 10);
-			Assert.ThrowsAny<Exception>(() => display.SetDisplayBitmap(new byte[400], rect, display.GetBitmapFormat(2)));
+			// A 16-bit session is sent 4-byte pixels, as a 32-bit one is; a buffer a byte short is rejected.
+			display.SetDisplayBitmap(new byte[400], rect, display.GetBitmapFormat(2));
+			Assert.StartsWith("DrawImage {X=0,Y=0,Width=10,Height=10}", display.OffscreenContext.Calls.Last());
 			Assert.ThrowsAny<Exception>(() => display.SetDisplayBitmap(new byte[399], rect, display.GetBitmapFormat(4)));
 
 			// A 16-pixel row needs 2 mask bytes: the shape is dropped and the arrow stays in use.
@@ -147,6 +161,11 @@ namespace Master.Tests
 		{
 			session.Window.Close();
 			Assert.Null(session.View.Display);
+			// With no display there is no monitor to click or scroll on.
+			Received.Clear();
+			session.View.MouseDown(TestProgram.Mouse(NSEventType.LeftMouseDown, new CGPoint(100, 700)));
+			session.View.ScrollWheel(NSEvent.ScrollWheelEvent(new CGPoint(100, 700), session.Window.WindowNumber, 0.1f, false));
+			Assert.Empty(Received);
 			Assert.Empty(session.View.TrackingAreas());
 			session.Connection.ShowTextConsole("ignored");
 			Assert.NotEqual(new CGSize(576, 325), session.View.Frame.Size);

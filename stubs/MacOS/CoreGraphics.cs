@@ -310,10 +310,11 @@ namespace CoreGraphics
 	{
 		public CGContext(CGRect clip)
 		{
+			bounds = clip;
 			clipBox = clip;
 		}
 
-		CGRect clipBox;
+		CGRect bounds, clipBox;
 
 		/// <summary>The drawing calls made on this context, in order; what a run reads.</summary>
 		public List<string> Calls { get; } = new List<string>();
@@ -329,6 +330,12 @@ namespace CoreGraphics
 				union = CGRect.Union(union, r);
 			clipBox = CGRect.Intersect(clipBox, union);
 			Calls.Add("ClipToRects " + string.Join(" ", rects));
+		}
+
+		public void ResetClip()
+		{
+			clipBox = bounds;
+			Calls.Add("ResetClip");
 		}
 
 		// The context's transform is the identity.

@@ -130,7 +130,7 @@ namespace Proxy.Mono.Mac.Master
             bitmapFormatMap = new Dictionary<int, BitmapFormatEnum>();
             // The keys are bytes per pixel. The low 16 bits of each value hold the per-pixel size
             // that SetDisplayBitmap reads, and that method accepts only 4.
-            bitmapFormatMap[2] = BitmapFormatEnum.BI_RGB | (BitmapFormatEnum)1;
+            bitmapFormatMap[2] = BitmapFormatEnum.BI_RGB | (BitmapFormatEnum)4;
             bitmapFormatMap[3] = BitmapFormatEnum.BI_RGB | (BitmapFormatEnum)4;
             bitmapFormatMap[4] = BitmapFormatEnum.BI_RGB | (BitmapFormatEnum)4;
 
@@ -325,11 +325,12 @@ namespace Proxy.Mono.Mac.Master
                     throw new Exception("Unsupported bitmap format");
                 }
 
-                using (CGBitmapContext offScreenContext = new CGBitmapContext(RawImageData, Rect.Width, Rect.Height, BitsPerComponent, BytesPerRow, CGColorSpace.CreateDeviceRGB(), AlphaInfo)) {
+                using (CGBitmapContext offScreenContext = new CGBitmapContext(RawImageData, Rect.Width, Rect.Height, BitsPerComponent, BytesPerRow, CGColorSpace.CreateDeviceRGB(), AlphaInfo))
+                using (CGImage offScreenImage = offScreenContext.ToImage()) {
                     CGRect DrawRect = new CGRect(Rect.Left, Rect.Top, Rect.Width, Rect.Height);
                     CGRect ContextDrawRect = context.ConvertRectToDeviceSpace(DrawRect);
 
-                    context.DrawImage(ContextDrawRect, offScreenContext.ToImage());
+                    context.DrawImage(ContextDrawRect, offScreenImage);
                     context.Flush();
 
                     lock (changedScreenRegions) {
@@ -395,6 +396,8 @@ namespace Proxy.Mono.Mac.Master
             // affect this comparison.
             LastClipRegionRectangles = ClipRegionRectangles;
 
+            // ClipToRects narrows the clip it finds, so the last layout's clip is dropped first.
+            context.ResetClip();
             context.SetFillColor(backgroundColor);
             context.FillRect(context.ConvertRectToDeviceSpace(ConvertRect(ScreenBoundsRectangle)));
 

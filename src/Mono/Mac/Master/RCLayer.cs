@@ -73,6 +73,8 @@ namespace Proxy.Mono.Mac.Master
 					context.SetBlendMode(CGBlendMode.Copy);
 					context.DrawImage(cg2, cropped);
 
+					// SetPointer replaces the pointer images, and disposes the black one, under this lock.
+					lock (this)
 					if (cursorImageNoMask != null && pointerFrame != CGRect.Empty)
 					{
 						CGRect r = pointerFrame;
@@ -193,9 +195,9 @@ namespace Proxy.Mono.Mac.Master
 				lock (this)
 				{
 					p = pointerFrame.Location;
-					// Convert back to top-down coordinates using the layer height, reversing the
+					// Convert back to top-down coordinates using the desktop height, reversing the
 					// flip done when the pointer was set.
-					p = new CGPoint(p.X, Frame.Height - p.Y);
+					p = new CGPoint(p.X, desktopSize.Height - p.Y);
 				}
 				return p;
 			}

@@ -395,7 +395,7 @@ namespace Proxy.Mono.Mac.Master
                 // as pixel values unchanged.
                 delta = (int)(theEvent.ScrollingDeltaY * 1200);
             }
-            if (!viewOnlyMode && InMonitor)
+            if (!viewOnlyMode && InMonitor && OutboundManager != null)
             {
                 Point rcScaledPoint = new Point(
                     (int)Math.Round(rcPoint.X + viewOrigin.X),
@@ -880,9 +880,9 @@ namespace Proxy.Mono.Mac.Master
                 rcPt.X = rcPt.X + viewOrigin.X;
                 rcPt.Y = rcPt.Y + viewOrigin.Y;
                 // Hit-test the absolute desktop point against the display's monitors, so a point
-                // inside the view can still be out of monitor. Throws if display is null, which
-                // MouseDown, MouseUp and ScrollWheel do not guard against.
-                InMonitor = display.PointInMonitor(rcPt);
+                // inside the view can still be out of monitor. Once the display is gone (the
+                // session closed) there are no monitors.
+                InMonitor = display != null && display.PointInMonitor(rcPt);
             }
             // Returns the view-relative, y-down point without viewOrigin; callers add viewOrigin
             // themselves before sending. Example: view height 600, click at view (10,100) gives
