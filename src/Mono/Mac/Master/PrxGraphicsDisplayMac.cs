@@ -38,7 +38,7 @@ namespace Proxy.Mono.Mac.Master
         int textColumns;
         int textWidth;
         int textHeight;
-        System.Runtime.InteropServices.NFloat textLineHeight;
+        nfloat textLineHeight;
         CoreText.CTFont textFont;
         CGColor[] TextModePalette = new CGColor[] {
             AppKit.NSColor.FromRgb(0, 0, 0).CGColor,
@@ -254,7 +254,7 @@ namespace Proxy.Mono.Mac.Master
                     // The size uses the new csBitsPixel of 32 as a byte count per pixel, so the
                     // buffer has room for at least four bytes for every pixel. The copy loop below
                     // writes 3 bytes per pixel at a 4-byte stride and leaves the fourth byte zero.
-                    byte[] NewCursorData = new byte[MaskLength + (int)(Shape.csWidth) * Shape.csBitsPixel * Shape.csHeight];
+                    byte[] NewCursorData = new byte[MaskLength + Shape.csWidth * Shape.csBitsPixel * Shape.csHeight];
 
                     // Copy the mask part...
                     Buffer.BlockCopy(Shape.csBits, 0, NewCursorData, 0, MaskLength);
@@ -311,12 +311,12 @@ namespace Proxy.Mono.Mac.Master
                 return;
 
             try {
-                int BitsPerPixel = (int)BitmapFormat & 0xffff;
+                int BytesPerPixel = (int)BitmapFormat & 0xffff;
 
                 if (!BitmapFormat.HasFlag(BitmapFormatEnum.BI_RGB))
                     throw new Exception("Unsupported bitmap format");
 
-                if (BitsPerPixel == 4) {
+                if (BytesPerPixel == 4) {
                     BitsPerComponent = 8;
                     // Each pixel is 4 bytes, with the first byte skipped as unused alpha.
                     BytesPerRow = 4 * Rect.Width;
