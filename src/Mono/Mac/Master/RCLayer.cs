@@ -54,12 +54,12 @@ namespace Proxy.Mono.Mac.Master
 				if (desktop == null)
 					return;
 
-				var cg = context.GetClipBoundingBox();
+				var clipBox = context.GetClipBoundingBox();
 
 				// Clip box is in layer space with a bottom-left origin; the crop rectangle needs
 				// desktop-image space with a top-left origin. Example: desktop height 800, clip y
 				// 100, height 50 gives image y 650, then shifted by the view origin.
-				CGRect screenCoordinates = new CGRect(cg.X, DesktopSize.Height - cg.Y - cg.Height, cg.Width, cg.Height);
+				CGRect screenCoordinates = new CGRect(clipBox.X, DesktopSize.Height - clipBox.Y - clipBox.Height, clipBox.Width, clipBox.Height);
 				screenCoordinates.X += viewOrigin.X;
 				screenCoordinates.Y += viewOrigin.Y;
 
@@ -69,9 +69,8 @@ namespace Proxy.Mono.Mac.Master
 					if (cropped == null)
 						return;
 
-					var cg2 = context.GetClipBoundingBox();
 					context.SetBlendMode(CGBlendMode.Copy);
-					context.DrawImage(cg2, cropped);
+					context.DrawImage(clipBox, cropped);
 
 					// SetPointer replaces the pointer images, and disposes the black one, under this lock.
 					lock (this)
@@ -224,14 +223,14 @@ namespace Proxy.Mono.Mac.Master
 						NewPointerPosition.Y - (nfloat)cursorImageNoMask.Height + this.pointerHotPoint.Y,
 						cursorImageNoMask.Width, cursorImageNoMask.Height);
 
-				Log.WriteDebug(2097152ul, "UpdatePosition: NewPointerPosition: {0},{1} (view frame moved to: {2},{3}) hot={4},{5}",
+				Log.WriteDebug(0x200000uL, "UpdatePosition: NewPointerPosition: {0},{1} (view frame moved to: {2},{3}) hot={4},{5}",
 					NewPointerPosition.X, NewPointerPosition.Y, pointerFrame.X, pointerFrame.Y, pointerHotPoint.X, pointerHotPoint.Y);
 			}
 			else
 			{
 				// Relative position already has the pointer position updated.
 				// We are only updating the image shape here
-				CGPoint deltaHotPoint = pointerHotPoint;
+				CGPoint oldHotPoint = pointerHotPoint;
 
 				if (HotX != -1)
 					this.pointerHotPoint = new CGPoint(HotX, HotY);
@@ -240,11 +239,11 @@ namespace Proxy.Mono.Mac.Master
 				// hotspot moving from 4 to 10 in X shifts the frame 6 to the left.
 				if ((pointerFrame.X != float.MaxValue) && (cursorImageNoMask != null))
 					this.pointerFrame = new CGRect(new CGPoint(
-						pointerFrame.X + (deltaHotPoint.X - pointerHotPoint.X),
-						pointerFrame.Y - (deltaHotPoint.Y - pointerHotPoint.Y)),
+						pointerFrame.X + (oldHotPoint.X - pointerHotPoint.X),
+						pointerFrame.Y - (oldHotPoint.Y - pointerHotPoint.Y)),
 						new CGSize(cursorImageNoMask.Width, cursorImageNoMask.Height));
 
-				Log.WriteDebug(2097152ul, "UpdatePosition: Image update only [ NewPointerPosition: {0},{1} (view frame: {2},{3})",
+				Log.WriteDebug(0x200000uL, "UpdatePosition: Image update only [ NewPointerPosition: {0},{1} (view frame: {2},{3})",
 					NewPointerPosition.X, NewPointerPosition.Y, pointerFrame.X, pointerFrame.Y);
 			}
 		}
