@@ -151,7 +151,7 @@ namespace Proxy.Mono.Mac.Master
                 {
                     // Fills the window frame; the false branch needs rcLayer, so it throws after
                     // Display was set to null.
-                    this.Frame = this.ConvertRectFromView( this.Window.Frame, (NSView)null);
+                    this.Frame = this.ConvertRectFromView( this.Window.Frame, null);
                     this.NeedsLayout = true;
                 }
                 else
@@ -637,7 +637,7 @@ namespace Proxy.Mono.Mac.Master
             {
                 Debug.Log.WriteInfo(Proxy.Mono.Utility.PrxLog.InstanceLogger.LOGMASK_EVENT, 
                     "FLAGS {0:x8}",
-                    (uint)(int)theEvent.ModifierFlags); // ModifierFlags is enum of uint 
+                    (uint)theEvent.ModifierFlags); // ModifierFlags is enum of uint 
                 // The Function key arrives only as a flags change, so it is sent as an immediate
                 // press and release rather than tracked as held.
                 if (theEvent.KeyCode == (ushort)KeyMapper.AppleVirtualKey.kVK_Function)
